@@ -428,7 +428,7 @@ namespace CalvoTia.SSL
 
         static unsafe bool OurPrintf(object msg, bool LogIt)
         {
-            string Cap, Txt;
+            string Cap;
             string log_path = "c:\\temp\\wpn.log";
 
             Cap = msg.ToString();
@@ -437,26 +437,22 @@ namespace CalvoTia.SSL
                 StreamWriter sw = null;
                 try
                 {
-                    sw = new StreamWriter(log_path, true, System.Text.Encoding.ASCII);
+                    sw = new StreamWriter(log_path, true, Encoding.ASCII);
                 }
                 catch (Exception)
                 {
                     return false;
                 }
-                DateTime now = DateTime.Now;
-                string dateStr = now.ToString();
-                sw.Write(dateStr);
+                sw.Write(DateTime.Now.ToString());
                 sw.Write(" --> ");
                 sw.WriteLine(Cap);
                 sw.Close();
                 return true;
             }
-            IntPtr hWnd = (System.IntPtr)0;
-            hWnd = Win32.FindWindow("DBWin", null);
+            IntPtr hWnd = Win32.FindWindow("DBWin", null);
             if (IntPtr.Zero != hWnd)
             {
-                IntPtr hWndC = (System.IntPtr)0;
-                hWndC = Win32.GetWindow(hWnd, Win32.GW_CHILD);
+                IntPtr hWndC = Win32.GetWindow(hWnd, Win32.GW_CHILD);
                 if (IntPtr.Zero != hWndC)
                 {
                     bool StartsWithCtrlChars = false;
@@ -479,14 +475,13 @@ namespace CalvoTia.SSL
                         Cap += "\r\n";
                     }
                     Win32.SendMessage(hWndC, Win32.EM_SETSEL, (IntPtr)0x7fff, (IntPtr)0x7fff);
-                    Win32.SendMessage(hWndC, Win32.EM_REPLACESEL, (IntPtr)0, Cap);
-                    Win32.SendMessage(hWndC, Win32.EM_SCROLLCARET, (IntPtr)0, (IntPtr)0);
+                    Win32.SendMessage(hWndC, Win32.EM_REPLACESEL, IntPtr.Zero, Cap);
+                    Win32.SendMessage(hWndC, Win32.EM_SCROLLCARET, IntPtr.Zero, IntPtr.Zero);
                     if (StartsWithCtrlChars)
                     {
-                        Txt = "\r\n";
                         Win32.SendMessage(hWndC, Win32.EM_SETSEL, (IntPtr)0x7fff, (IntPtr)0x7fff);
-                        Win32.SendMessage(hWndC, Win32.EM_REPLACESEL, (IntPtr)0, Txt);
-                        Win32.SendMessage(hWndC, Win32.EM_SCROLLCARET, (IntPtr)0, (IntPtr)0);
+                        Win32.SendMessage(hWndC, Win32.EM_REPLACESEL, IntPtr.Zero, "\r\n");
+                        Win32.SendMessage(hWndC, Win32.EM_SCROLLCARET, IntPtr.Zero, IntPtr.Zero);
                     }
                 }
             }
@@ -496,7 +491,7 @@ namespace CalvoTia.SSL
         internal int MulDiv(int x, int y, int z)
         {
             long Result, rem;
-            long argA = (long)x * (long)y;
+            long argA = (long)x * y;
             Result = argA / z;
             rem = argA % z;
             if (rem >= (z >> 1))
