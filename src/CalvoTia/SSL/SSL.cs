@@ -367,31 +367,31 @@ namespace CalvoTia.SSL
 
         public bool OurPrintf(params object[] msg)
         {
-            string obj_catenatename = "";
+            string line = "";
             foreach (object obj in msg)
             {
-                if (obj_catenatename.Length > 0)
-                    obj_catenatename += " ";
+                if (line.Length > 0)
+                    line += " ";
                 if (obj != null)
-                    obj_catenatename += obj.ToString();
+                    line += obj.ToString();
                 else
-                    obj_catenatename += "null object";
+                    line += "null object";
             }
-            return OurPrintf(obj_catenatename, false);
+            return OurPrintf(line, false);
         }
         public static bool StcDiskPrintf(params object[] msg)
         {
-            string obj_catenatename = "";
+            string line = "";
             foreach (object obj in msg)
             {
-                if (obj_catenatename.Length > 0)
-                    obj_catenatename += " ";
+                if (line.Length > 0)
+                    line += " ";
                 if (obj != null)
-                    obj_catenatename += obj.ToString();
+                    line += obj.ToString();
                 else
-                    obj_catenatename += "null object";
+                    line += "null object";
             }
-            return OurPrintf(obj_catenatename, true);
+            return OurPrintf(line, true);
         }
         public bool DiskPrintf(params object[] msg)
         {
@@ -399,31 +399,31 @@ namespace CalvoTia.SSL
         }
         public bool LogPrintf(params object[] msg)
         {
-            string obj_catenatename = "";
+            string line = "";
             foreach (object obj in msg)
             {
-                if (obj_catenatename.Length > 0)
-                    obj_catenatename += " ";
+                if (line.Length > 0)
+                    line += " ";
                 if (obj != null)
-                    obj_catenatename += obj.ToString();
+                    line += obj.ToString();
                 else
-                    obj_catenatename += "null object";
+                    line += "null object";
             }
-            return OurPrintf(obj_catenatename, true);
+            return OurPrintf(line, true);
         }
         public static bool StcPrintf(params object[] msg)
         {
-            string obj_catenatename = "";
+            string line = "";
             foreach (object obj in msg)
             {
-                if (obj_catenatename.Length > 0)
-                    obj_catenatename += " ";
+                if (line.Length > 0)
+                    line += " ";
                 if (obj != null)
-                    obj_catenatename += obj.ToString();
+                    line += obj.ToString();
                 else
-                    obj_catenatename += "null object";
+                    line += "null object";
             }
-            return OurPrintf(obj_catenatename, false);
+            return OurPrintf(line, false);
         }
 
         static unsafe bool OurPrintf(object msg, bool LogIt)
